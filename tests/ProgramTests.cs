@@ -15,11 +15,15 @@ using Xunit;
 public class ProgramTests {
   static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
 
+  static List<object> Run(params string[] lines) { return Run(new Dictionary<string, string>(), lines); }
+
   /// <summary>
-  /// Starts the program, sends the lines and returns the decoded replies.
+  /// Starts the program with the given variables (null removes one), sends the lines and returns
+  /// the decoded replies.
   /// </summary>
-  static List<object> Run(params string[] lines) {
+  static List<object> Run(Dictionary<string, string> variables, params string[] lines) {
     var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "src/bin/Debug/net48/Program.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+    foreach (var variable in variables) if (variable.Value == null) start.EnvironmentVariables.Remove(variable.Key); else start.EnvironmentVariables[variable.Key] = variable.Value;
     using (var program = Process.Start(start)) {
       foreach (var line in lines) program.StandardInput.WriteLine(line);
       program.StandardInput.Close();
@@ -32,10 +36,48 @@ public class ProgramTests {
 
   static object Error(object reply) { return ((IDictionary)reply)["error"]; }
 
+  static string Temp(string name, string text) {
+    var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + name);
+    File.WriteAllText(path, text);
+    return path;
+  }
+
+  static Dictionary<string, object> Field(object row, string name) { return (Dictionary<string, object>)((IDictionary)row)[name]; }
+
   [Fact]
   public void GateAndUnknownAction() {
     var replies = Run("app.info", "pc.nothing {}");
     Assert.Equal("Azione non disponibile.", Error(replies[0]));
     Assert.Equal("Operazione PC sconosciuta.", Error(replies[1]));
+  }
+
+  [Fact]
+  public void InfoReadsTheRepository() {
+    var repository = Temp(".wmi", "[root\\cimv2 Win32_ComputerSystem]\nManufacturer=Acme\nModel=  Box 1  \n[root\\cimv2 Win32_Processor]\nName=A\nNumberOfCores=4\n[root\\cimv2 Win32_Processor]\nName=B\n[root\\cimv2 Win32_DiskDrive]\nModel=Disk\nSize=1000\n");
+    var info = (IDictionary)Run(new Dictionary<string, string> { { "WMI_REPOSITORY", repository } }, "pc.info")[0];
+    Assert.Equal("Box 1", Field(info, "machine")["Model"]);
+    Assert.Null(Field(info, "machine")["TotalPhysicalMemory"]);
+    Assert.Null(info["os"]);
+    Assert.Equal(new[] { "A", "B" }, ((object[])info["cpu"]).Select(row => ((IDictionary)row)["Name"]));
+    Assert.Equal("1000", ((IDictionary)((object[])info["disks"])[0])["Size"]);
+    Assert.IsType<object[]>(info["volumes"]);
+  }
+
+  [Fact]
+  public void BatteryJoinsPacksByInstanceName() {
+    var repository = Temp(".wmi", "[root\\cimv2 Win32_Battery]\nName=Basic\n[root\\wmi BatteryStaticData]\nInstanceName=BAT0\nDesignedCapacity=50000\n[root\\wmi BatteryStatus]\nInstanceName=bat0\nRemainingCapacity=30000\nCharging=True\n[root\\wmi BatteryCycleCount]\nInstanceName=BAT0\nCycleCount=4294967295\n[root\\wmi BatteryStaticData]\nInstanceName=BAT1\nDesignedCapacity=40000\n[root\\wmi BatteryStatus]\nInstanceName=BAT1\nRemainingCapacity=10000\nCharging=False\n");
+    var packs = ((object[])Run(new Dictionary<string, string> { { "WMI_REPOSITORY", repository } }, "pc.battery")[0]).Cast<IDictionary>().ToList();
+    Assert.Equal(2, packs.Count);
+    Assert.Equal(new object[] { 50000, 30000, true, null }, new[] { packs[0]["design"], packs[0]["remaining"], packs[0]["charging"], packs[0]["cycles"] });
+    Assert.Equal(new object[] { "", 40000, 10000, false }, new[] { packs[1]["name"], packs[1]["design"], packs[1]["remaining"], packs[1]["charging"] });
+  }
+
+  [Fact]
+  public void BatteryWithoutInstancesGivesBasicEntries() {
+    var repository = Temp(".wmi", "[root\\cimv2 Win32_Battery]\nName=A\nEstimatedChargeRemaining=80\nDesignCapacity=-1\nFullChargeCapacity=45000\n[root\\cimv2 Win32_Battery]\nName=B\n");
+    var packs = ((object[])Run(new Dictionary<string, string> { { "WMI_REPOSITORY", repository } }, "pc.battery")[0]).Cast<IDictionary>().ToList();
+    Assert.Equal(2, packs.Count);
+    Assert.Equal(new[] { "charge", "design", "full", "name" }, packs[0].Keys.Cast<string>().OrderBy(key => key));
+    Assert.Equal(new object[] { "A", null, 45000, 80 }, new[] { packs[0]["name"], packs[0]["design"], packs[0]["full"], packs[0]["charge"] });
   }
 }
