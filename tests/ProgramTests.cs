@@ -80,4 +80,19 @@ public class ProgramTests {
     Assert.Equal(new[] { "charge", "design", "full", "name" }, packs[0].Keys.Cast<string>().OrderBy(key => key));
     Assert.Equal(new object[] { "A", null, 45000, 80 }, new[] { packs[0]["name"], packs[0]["design"], packs[0]["full"], packs[0]["charge"] });
   }
+
+  [Fact]
+  public void WifiListsAdaptersWithTheirQuality() {
+    var adapters = Temp(".wlan", "1 70 -50 Scheda Wi-Fi\n0 - - Seconda scheda\n1 - -70 Terza scheda\n");
+    var rows = ((object[])Run(new Dictionary<string, string> { { "WLAN_ADAPTERS", adapters } }, "pc.wifi")[0]).Cast<IDictionary>().ToList();
+    Assert.Equal(new object[] { "Scheda Wi-Fi", true, 70 }, new[] { rows[0]["name"], rows[0]["connected"], rows[0]["quality"] });
+    Assert.Equal(new object[] { "Seconda scheda", false, null }, new[] { rows[1]["name"], rows[1]["connected"], rows[1]["quality"] });
+    Assert.Equal(60, rows[2]["quality"]);
+  }
+
+  [Fact]
+  public void WifiWithoutServiceFails() {
+    var reply = Run(new Dictionary<string, string> { { "WLAN_ADAPTERS", null } }, "pc.wifi")[0];
+    Assert.Equal("Servizio Wi-Fi non disponibile. Verifica che il servizio WLAN sia attivo.", Error(reply));
+  }
 }
