@@ -42,6 +42,14 @@ public class ProgramTests {
     return path;
   }
 
+  /// <summary>
+  /// Writes the values of one key into a registry folder laid out as Mono keeps it.
+  /// </summary>
+  static void Key(string registry, string path, string values) {
+    Directory.CreateDirectory(Path.Combine(registry, path));
+    File.WriteAllText(Path.Combine(registry, path, "values.xml"), "<values>" + values + "</values>");
+  }
+
   static Dictionary<string, object> Field(object row, string name) { return (Dictionary<string, object>)((IDictionary)row)[name]; }
 
   [Fact]
@@ -94,5 +102,37 @@ public class ProgramTests {
   public void WifiWithoutServiceFails() {
     var reply = Run(new Dictionary<string, string> { { "WLAN_ADAPTERS", null } }, "pc.wifi")[0];
     Assert.Equal("Servizio Wi-Fi non disponibile. Verifica che il servizio WLAN sia attivo.", Error(reply));
+  }
+
+  [Fact]
+  public void StartupReadsRunKeysWithTheirApproval() {
+    var home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()); var machine = Path.Combine(home, "machine");
+    const string run = "software/microsoft/windows/currentversion/run", approved = "software/microsoft/windows/currentversion/explorer/startupapproved/";
+    Key(home, ".mono/registry/CurrentUser/" + run, "<value name=\"App\" type=\"string\">a.exe</value><value name=\" \" type=\"string\">b.exe</value>");
+    Key(home, ".mono/registry/CurrentUser/" + approved + "run", "<value name=\"App\" type=\"bytearray\">AgAAAA==</value>");
+    Key(machine, "LocalMachine/" + run, "<value name=\"Tool\" type=\"string\">t.exe</value><value name=\"Other\" type=\"string\">o.exe</value>");
+    Key(machine, "LocalMachine/" + approved + "run", "<value name=\"Tool\" type=\"bytearray\">AwAAAA==</value>");
+    Key(machine, "LocalMachine/software/wow6432node/microsoft/windows/currentversion/run", "<value name=\"Old\" type=\"string\">o.exe</value>");
+    Key(machine, "LocalMachine/" + approved + "run32", "<value name=\"Old\" type=\"bytearray\">BwAAAA==</value>");
+    var reply = (IDictionary)Run(new Dictionary<string, string> { { "HOME", home }, { "MONO_REGISTRY_PATH", machine } }, "pc.startup")[0];
+    var items = ((object[])reply["items"]).Cast<IDictionary>().Select(item => item["name"] + " " + item["user"] + " " + item["group"] + " " + item["state"]);
+    Assert.Equal(new[] { "App True Run on", "Old False Run32 off", "Other False Run unknown", "Tool False Run off" }, items.OrderBy(item => item));
+    Assert.Equal(0, reply["skipped"]);
+  }
+
+  [Fact]
+  public void StartupSettingsOpensThePageThroughTheShell() {
+    var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".opened");
+    var reply = Run(new Dictionary<string, string> { { "PATH", Path.Combine(Root, "stubs/shell") + ":" + Environment.GetEnvironmentVariable("PATH") }, { "SHELL_OPENED", opened } }, "pc.startupSettings")[0];
+    Assert.Equal(true, reply);
+    Assert.Equal("ms-settings:startupapps\n", File.ReadAllText(opened));
+  }
+
+  [Fact]
+  public void ScanRejectsRemoteFoldersAndStaleTokens() {
+    var replies = Run("pc.scan {\"token\":\"a\",\"path\":\"\\\\\\\\server\\\\share\"}", "pc.scanMore {\"token\":\"b\"}", "pc.scanCancel {\"token\":\"b\"}");
+    Assert.Equal("Scegli una cartella su un’unità locale.", Error(replies[0]));
+    Assert.Equal("Analisi scaduta. Riprova.", Error(replies[1]));
+    Assert.Equal(false, replies[2]);
   }
 }
