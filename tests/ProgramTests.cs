@@ -122,7 +122,7 @@ public class ProgramTests {
 
   [Fact]
   public void StartupSettingsOpensThePageThroughTheShell() {
-    var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".opened");
+    var opened = Temp(".opened", "");
     var reply = Run(new Dictionary<string, string> { { "PATH", Path.Combine(Root, "stubs/shell") + ":" + Environment.GetEnvironmentVariable("PATH") }, { "SHELL_OPENED", opened } }, "pc.startupSettings")[0];
     Assert.Equal(true, reply);
     Assert.Equal("ms-settings:startupapps\n", File.ReadAllText(opened));
