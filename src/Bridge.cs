@@ -146,16 +146,16 @@ internal class Bridge {
       // When Capabilities has bit 0x40000000 set, the pack is marked relative and its capacities
       // are never replaced from Win32_Battery.
       var relative = ((spec.Number("Capabilities") ?? 0) & 0x40000000L) != 0;
-      var full_capacity = by(full).Number("FullChargedCapacity");
+      var fullCapacity = by(full).Number("FullChargedCapacity");
       var design = spec.Number("DesignedCapacity");
       // The test !(x > 0) is also true for null. For example, a missing FullChargedCapacity with a
       // basic FullChargeCapacity of 42000 gives full = 42000.
-      if (!relative && !(full_capacity > 0)) full_capacity = basicPack.Number("FullChargeCapacity");
+      if (!relative && !(fullCapacity > 0)) fullCapacity = basicPack.Number("FullChargeCapacity");
       if (!relative && !(design > 0)) design = basicPack.Number("DesignCapacity");
       packs.Add(new {
         name = basicPack.Text("Name"),
         design = design,
-        full = full_capacity,
+        full = fullCapacity,
         relative = relative,
         remaining = st.Number("RemainingCapacity"),
         charge = basicPack.Number("EstimatedChargeRemaining"),
