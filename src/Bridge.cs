@@ -67,7 +67,7 @@ internal class Bridge {
       long value;
       // Accepts only non-negative integers other than 4294967295. For example, "5000" gives 5000,
       // while "4294967295", "-1" or "" give null.
-      return long.TryParse(Text(name), out value) && value >= 0 && value != 4294967295L ? (long?)value : null;
+      return long.TryParse(Text(name), out value) && value >= 0 && value != uint.MaxValue ? (long?)value : null;
     }
   }
 
