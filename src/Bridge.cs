@@ -30,12 +30,12 @@ internal class Bridge {
   /// Any action without the "pc." prefix, or any action when Edition.Group is neither "pc" nor
   /// "all", throws InvalidOperationException.
   /// </summary>
-  public object Dispatch(string action, Dictionary<string, object> a) {
-    if (action.StartsWith("pc.") && (Edition.Group == "pc" || Edition.Group == "all")) return Pc(action, a);
+  public object Dispatch(string action, Dictionary<string, object> args) {
+    if (action.StartsWith("pc.") && (Edition.Group == "pc" || Edition.Group == "all")) return Pc(action, args);
     throw new InvalidOperationException("Azione non disponibile.");
   }
 
-  object Pc(string action, Dictionary<string, object> a) {
+  object Pc(string action, Dictionary<string, object> args) {
     switch (action) {
       case "pc.info": return PcInfo();
       case "pc.battery": return PcBattery();
@@ -48,7 +48,7 @@ internal class Bridge {
       case "pc.scan":
       case "pc.scanMore":
       case "pc.scanCancel":
-        return PcScan(action, a);
+        return PcScan(action, args);
     }
     throw new InvalidOperationException("Operazione PC sconosciuta.");
   }
@@ -375,13 +375,13 @@ internal class Bridge {
     return drive == DriveType.Fixed || drive == DriveType.Removable || drive == DriveType.Ram;
   }
 
-  object PcScan(string action, Dictionary<string, object> a) {
+  object PcScan(string action, Dictionary<string, object> args) {
     // Every scan action needs "token". A missing key throws KeyNotFoundException from the
     // dictionary indexer.
-    var token = Convert.ToString(a["token"]);
+    var token = Convert.ToString(args["token"]);
     lock (pcScanGate) {
       if (action == "pc.scan") {
-        var path = Convert.ToString(a["path"]);
+        var path = Convert.ToString(args["path"]);
         if (!PcLocalPath(path)) throw new InvalidOperationException("Scegli una cartella su un’unità locale.");
         var root = new DirectoryInfo(Path.GetFullPath(path));
         if (!root.Exists) throw new InvalidOperationException("Cartella non disponibile.");
