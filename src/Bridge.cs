@@ -371,8 +371,8 @@ internal class Bridge {
   /// </summary>
   static bool PcLocalPath(string path) {
     if (string.IsNullOrWhiteSpace(path) || path.Length < 3 || path[1] != ':' || path[2] != '\\') return false;
-    var drive = new DriveInfo(Path.GetPathRoot(path)).DriveType;
-    return drive == DriveType.Fixed || drive == DriveType.Removable || drive == DriveType.Ram;
+    var driveType = new DriveInfo(Path.GetPathRoot(path)).DriveType;
+    return driveType == DriveType.Fixed || driveType == DriveType.Removable || driveType == DriveType.Ram;
   }
 
   object PcScan(string action, Dictionary<string, object> args) {
